@@ -29,12 +29,8 @@ namespace EvriVio
         readonly Label _cardHeading;
         readonly Label _cardNote;
         readonly Label _footer;
-        /// <summary>
-        /// These arrays must have StageNames.Length entries, because every stage loop indexes them
-        /// by that length.
-        /// </summary>
-        readonly Label[] _rowNames = new Label[4];
-        readonly Label[] _rowStates = new Label[4];
+        readonly Label[] _rowNames = new Label[StageNames.Length];
+        readonly Label[] _rowStates = new Label[StageNames.Length];
         readonly Button _action;
         readonly Button _details;
         readonly Button _cancel;
