@@ -336,17 +336,17 @@ namespace EvriVio
             protected override void OnPaint(PaintEventArgs args)
             {
                 args.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
-                float height = Height * .75F;
+                float gap = Height * .75F;
                 // Gaps between segments are 0.75 × Height. With Width 418 and Height 8, the gap is
                 // 6 and each segment is (418 − 18) / 4 = 100, starting at x = 0, 106, 212 and 318.
-                float width = (Width - height * (StageNames.Length - 1)) / StageNames.Length;
+                float width = (Width - gap * (StageNames.Length - 1)) / StageNames.Length;
                 for (int i = 0; i < StageNames.Length; i++)
                 {
                     // Finished stages are purple, the current stage is a lighter purple, and
                     // pending stages use the hairline colour. A stage of −1 draws all segments as
                     // pending.
                     var color = i < _stage ? Purple : i == _stage ? Color.FromArgb(155, 130, 231) : Hairline;
-                    using (var path = Rounded(i * (width + height), 0, width, Height, Height * .5F))
+                    using (var path = Rounded(i * (width + gap), 0, width, Height, Height * .5F))
                     using (var brush = new SolidBrush(color)) args.Graphics.FillPath(brush, path);
                 }
             }
